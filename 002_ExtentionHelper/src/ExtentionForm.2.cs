@@ -500,15 +500,15 @@ namespace ExtentionHelper
                                 var ver = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
                                 string productName = "";
                                 string productNames = "";
-                                fCommonLib.GetProductName("ProductName", out productName);
+                                fCommonLib.GetProductName("ProductName", ref productName);
                                 string[] valuesK = productName.Split(' ');
-                                // The product name must contain a space, because its second word
-                                // is taken. For example, "A B C" gives "B".
-                                if (valuesK.Length > 0) productNames = productName = valuesK[1];
+                                // The second word is taken when there is one. For example, "A B C"
+                                // gives "B"; a name without a space leaves productNames empty.
+                                if (valuesK.Length > 1) productNames = productName = valuesK[1];
 
                                 string[] subkeys = null;
                                 string[] delstr = { VALROZA_PRODUCT };
-                                if (fCommonLib.GetSubKeyNames(out subkeys) > 0)
+                                if (fCommonLib.GetSubKeyNames(ref subkeys) > 0)
                                 {
                                     foreach (string ss in subkeys)
                                     {
@@ -525,11 +525,11 @@ namespace ExtentionHelper
                                                 if (int.Parse(keyvals[0]) >= 18)
                                                 {
                                                     string productKName = "";
-                                                    fCommonLib.InstalledInfo(ss, "ProductName", out productKName);
+                                                    fCommonLib.InstalledInfo(ss, "ProductName", ref productKName);
                                                     if (productKName.Length > 0)
                                                     {
                                                         valuesK = productKName.Split(' ');
-                                                        if (valuesK.Length > 0 && valuesK[1] != productName)
+                                                        if (valuesK.Length > 1 && valuesK[1] != productName)
                                                         {
                                                             // Extra product names are joined with "$LV$",
                                                             // skipping any equal to the current one. For
@@ -690,7 +690,7 @@ namespace ExtentionHelper
                                             // The value part is replaced by the stored value. For
                                             // example, "a$LV$" comes back as "a$LV$" followed by
                                             // the stored value.
-                                            fCommonLib.GetConfig(values[0], out values[1]);
+                                            fCommonLib.GetConfig(values[0], ref values[1]);
                                             lvjson_in.msg = values[0] + sdelim[0] + values[1];
                                         }
                                     }
@@ -876,7 +876,7 @@ namespace ExtentionHelper
             // If the template is missing, no file is written but the manifest path is still
             // registered.
             string path = "";
-            fCommonLib.GetProductName("InstallFolder", out path);
+            fCommonLib.GetProductName("InstallFolder", ref path);
             if (!string.IsNullOrEmpty(path))
             {
                 string corpPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\DalleTia_Corp\Valroza_Chrome";
@@ -921,7 +921,7 @@ namespace ExtentionHelper
             string version = (int.Parse(era.Substring(2)) + 1).ToString();
             string productnames = VALROZA_PRODUCT + version;
             string path = "";//インストール情報の取得
-            fCommonLib.InstalledInfo(productnames, "InstallFolder", out path);
+            fCommonLib.InstalledInfo(productnames, "InstallFolder", ref path);
 
             if (!string.IsNullOrEmpty(path))
             {

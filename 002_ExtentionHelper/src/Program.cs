@@ -2,6 +2,22 @@ using System.Resources;
 
 namespace ExtentionHelper
 {
+	static class Program
+	{
+		/// <summary>
+		/// SHOW_MESSAGE shows the window and its log; CALL_DOT_JSON only writes and registers the
+		/// manifest. Other arguments, such as the extension's origin, are ignored.
+		/// </summary>
+		[System.STAThread]
+		static void Main(string[] args)
+		{
+			ExtentionForm.SHOW_MESSAGE = System.Array.IndexOf(args, "SHOW_MESSAGE") >= 0;
+			ExtentionForm.CALL_DOT_JSON = System.Array.IndexOf(args, "CALL_DOT_JSON") >= 0;
+			if (ExtentionForm.CALL_DOT_JSON) new ExtentionForm();
+			else System.Windows.Forms.Application.Run(new ExtentionForm());
+		}
+	}
+
 	/// <summary>
 	/// Each row of TRANSRATE_ENGINE_PAIRS is one translation direction with exactly three columns:
 	/// [i,0] the English pair name, written as "&lt;source&gt; to &lt;target&gt;" with the

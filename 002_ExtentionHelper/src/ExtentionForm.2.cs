@@ -831,6 +831,8 @@ namespace ExtentionHelper
         /// <param name="s">追加するデータ</param>
         private void AddTexttoTextbox(string s)
         {
+            // The reader thread logs as well; the text box is changed on the UI thread only.
+            if (InvokeRequired) { Invoke(new Action<string>(AddTexttoTextbox), s); return; }
             textBox1.Text += s;
             // Keeps the caret at the end so the newest log line stays in view.
             textBox1.SelectionStart = textBox1.Text.Length;

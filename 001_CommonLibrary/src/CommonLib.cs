@@ -96,6 +96,7 @@ namespace CommonLibrary {
         private static string fEnginePairsKeyBase = "X16_EnginePair_";
         private static string fEngineSourcesKeyBase = "X16_EngineSource_";
         private static string fEngineTargetsKeyBase = "X16_EngineTarget_";
+        private static string fEngineStylesKeyBase = "X16_EngineStyle_";
         Array fEnginePairsKey;
         Array fEngineSourcesKey;
         Array fEngineTargetsKey;
@@ -313,7 +314,7 @@ namespace CommonLibrary {
                     int i = fEngineStyles.Length;
                     fEngineStylesKey = Array.CreateInstance(typeof(string), i);
                     for(int j = 0; j < i; j++){
-                        fEngineStylesKey.SetValue(fLookupDictionaryKeyBase + j.ToString("d2"), j);
+                        fEngineStylesKey.SetValue(fEngineStylesKeyBase + j.ToString("d2"), j);
                     }
                     if(fCurrentEngineStyle<fEngineStyles.Length){
                         fEngineStyle = (string)fEngineStyles.GetValue(fCurrentEngineStyle);
@@ -735,11 +736,15 @@ namespace CommonLibrary {
                 fXlateHelper.SetEnginePairAndPrefs(fEnginePair,fEngineStyle);
 				string rString = "";
                 if(nModeHTML!=0){
-                    // HTML mode applies only to this call and is set back to 0 afterwards. If the
-                    // translation throws, that reset is skipped.
+                    // HTML mode applies only to this call and is set back to 0 afterwards, also
+                    // when the translation throws.
                     fXlateHelper.SetModeHTML(nModeHTML);
-                    rString = fXlateHelper.SyncTranslate(strSrc);
-                    fXlateHelper.SetModeHTML(0);
+                    try{
+                        rString = fXlateHelper.SyncTranslate(strSrc);
+                    }
+                    finally{
+                        fXlateHelper.SetModeHTML(0);
+                    }
  				}
 				else{
 					rString = fXlateHelper.SyncTranslate(strSrc);
@@ -901,6 +906,7 @@ namespace CommonLibrary {
 				// false.
 				RegistryKey rKey = Registry.LocalMachine.OpenSubKey(fHelpInfoKey);
                 installfolder = (string)rKey.GetValue(fHelpInfoName);
+                rKey.Close();
 				myhelpfile = installfolder + @"\AddinFiles" + file ;
 				Help.ShowHelp(null, myhelpfile, HelpNavigator.Topic ,contents);
 			}

@@ -792,12 +792,13 @@ namespace ExtentionHelper
         }
 
         /// <summary>
-        /// The timer callback runs at once and then every 7000 ms.
+        /// The timer callback runs once, 7000 ms later, after the reply has gone out. The field
+        /// keeps the timer from being collected before then.
         /// </summary>
         private void CloseThreadProc()
         {
             TimerCallback callback = new TimerCallback(CloseApp);
-            System.Threading.Timer fCloseTimer = new System.Threading.Timer(callback, null, 0, 7000);
+            fCloseTimer = new System.Threading.Timer(callback, null, 7000, Timeout.Infinite);
         }
 
         private string ReplacetoUnihex(string str)
@@ -842,6 +843,8 @@ namespace ExtentionHelper
 
         private void CloseApp(Object o)
         {
+            // The timer thread hands the close to the UI thread.
+            if (InvokeRequired) { BeginInvoke(new Action<Object>(CloseApp), o); return; }
             this.Close();
         }
 
@@ -885,6 +888,7 @@ namespace ExtentionHelper
                 string fullPath = corpPath + @"\call.json";
                 string loadPath = path + @"\Chrome\call.json";
                 StreamReader sr = null;
+                StreamWriter sw = null;
                 if (!Directory.Exists(corpPath)) Directory.CreateDirectory(corpPath);
                 try
                 {
@@ -896,7 +900,7 @@ namespace ExtentionHelper
                         {
                             calljson.path = path + @"\DotNetModules\ExtentionHelper.exe";
                             calljson.path = calljson.path.Replace("\\", "\\\\");
-                            StreamWriter sw = new StreamWriter(new FileStream(fullPath, FileMode.Create, FileAccess.Write));
+                            sw = new StreamWriter(new FileStream(fullPath, FileMode.Create, FileAccess.Write));
                             sw.Write("{ \"name\": \"jp.co.dalletia.trans.valroza\", \"description\": " +
                                                        "\"コリャ英和！翻訳 拡張機能\", \"path\": \"" + calljson.path + "\", \"type\": \"stdio\", " +
                                                        "\"allowed_origins\": [ \"chrome-extension://EXTENSION_ID_PLACEHOLDER/\" ]" +
@@ -911,6 +915,11 @@ namespace ExtentionHelper
                 catch (System.Exception e)
                 {
                     MessageBox.Show("CALL_DOT_JSON ERROR:" + e.Message, lvxAppName);
+                }
+                finally
+                {
+                    if (sw != null) sw.Close();
+                    if (sr != null) sr.Close();
                 }
             }
         }
@@ -935,6 +944,7 @@ namespace ExtentionHelper
                     throw new FileNotFoundException();
                 }
                 StreamReader sr = null;
+                StreamWriter sw = null;
                 if (!Directory.Exists(corpPath)) Directory.CreateDirectory(corpPath);
                 try
                 {
@@ -944,7 +954,7 @@ namespace ExtentionHelper
                     {
                         calljson.path = path + @"\DotNetModules\ExtentionHelper.exe";
                         calljson.path = calljson.path.Replace("\\", "\\\\");
-                        StreamWriter sw = new StreamWriter(new FileStream(fullPath, FileMode.Create, FileAccess.Write));
+                        sw = new StreamWriter(new FileStream(fullPath, FileMode.Create, FileAccess.Write));
                         sw.Write("{ \"name\": \"jp.co.dalletia.trans.valroza\", \"description\": " +
                                                    "\"コリャ英和！翻訳 拡張機能\", \"path\": \"" + calljson.path + "\", \"type\": \"stdio\", " +
                                                    "\"allowed_origins\": [ \"chrome-extension://EXTENSION_ID_PLACEHOLDER/\" ]" +
@@ -957,6 +967,11 @@ namespace ExtentionHelper
                 catch (System.Exception e)
                 {
                     MessageBox.Show("CALL_DOT_JSON ERROR:" + e.Message, lvxAppName);
+                }
+                finally
+                {
+                    if (sw != null) sw.Close();
+                    if (sr != null) sr.Close();
                 }
             }
         }
@@ -1118,7 +1133,7 @@ namespace ExtentionHelper
             [DataMember(Name = "type")]
             internal string type { get; set; }
             [DataMember(Name = "allowed_origins")]
-            internal string allowed_origins { get; set; }
+            internal string[] allowed_origins { get; set; }
         }
         /// <summary>
         /// SHOW_MESSAGE turns on the visible window, the log text and the STOP boxes. CALL_DOT_JSON
@@ -1132,6 +1147,7 @@ namespace ExtentionHelper
         CommonLibrary.CommonLib fCommonLib;
         Thread fTranslationThread;
         Thread fCloseThread;
+        System.Threading.Timer fCloseTimer;
         bool IsEngineEnable = false;
         long fGlobalErrorId = 0;
         #endregion

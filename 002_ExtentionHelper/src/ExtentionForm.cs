@@ -57,6 +57,7 @@ namespace ExtentionHelper
 
         private System.Threading.Thread fTranslationThread;
         private System.Threading.Thread fCloseThread;
+        private System.Threading.Timer fCloseTimer;
         private bool fbThreading = true;
 
         private bool IsEngineEnable;
@@ -461,7 +462,7 @@ namespace ExtentionHelper
             internal string type { get; set; }
 
             [DataMember(Name = "allowed_origins")]
-            internal string allowed_origins { get; set; }
+            internal string[] allowed_origins { get; set; }
         }
 
         void HandleMessage()
@@ -629,7 +630,7 @@ namespace ExtentionHelper
                                 typeflg = EXTENTION_TRANSLATE_TRANS;
                                 string transt = "";
 
-                                outjson = outjson.Replace("\\\"", "\"");
+                                lvjson.msg = lvjson.msg.Replace("\\\"", "\"");
                                 transt = fCommonLib.SyncTranslate(lvjson.msg);
                                 transt = transt.Replace("\"", "\\\"");
 
@@ -723,7 +724,7 @@ namespace ExtentionHelper
                                         if (vals.Length == 2)
                                         {
                                             fCommonLib.GetConfig(vals[0], ref vals[1]);
-                                            lvjson.msg = vals[0] + Separator[0] + vals[1];
+                                            lvjson.msg = vals[0] + Separator[0] + vals[1].Replace("\\", "\\\\").Replace("\"", "\\\"");
                                         }
                                     }
 
@@ -813,7 +814,7 @@ namespace ExtentionHelper
         private void CloseThreadProc()
         {
             TimerCallback tcb = new TimerCallback(CloseApp);
-            System.Threading.Timer timer = new System.Threading.Timer(tcb, null, 0, 7000);
+            fCloseTimer = new System.Threading.Timer(tcb, null, 7000, Timeout.Infinite);
         }
 
         private void GetProductNameUseChromeEx(string productname, ref int num_editon, ref string setproductnames)
@@ -865,7 +866,7 @@ namespace ExtentionHelper
             {
                 return "KoryaV22J";
             }
-            else if (era.IndexOf("900万＆10カ国") > -1 || era.IndexOf("10カ国") > -1)
+            else if (era.IndexOf("900万＆10カ国") > -1 || (era.IndexOf("10カ国") > -1 && era.IndexOf("10カ国V2") < 0))
             {
                 return "KoryaV20P";
             }
@@ -877,7 +878,7 @@ namespace ExtentionHelper
             {
                 return "KoryaV22J";
             }
-            else if (era.IndexOf("900万語") > -1)
+            else if (era.IndexOf("900万") > -1)
             {
                 return "KoryaV20P";
             }
@@ -936,6 +937,7 @@ namespace ExtentionHelper
         }
         private void AddTexttoTextbox(string s)
         {
+            if (InvokeRequired) { Invoke(new Action<string>(AddTexttoTextbox), s); return; }
             textBox1.Text += s;
             textBox1.SelectionStart = textBox1.Text.Length;
             textBox1.Focus();
@@ -943,6 +945,7 @@ namespace ExtentionHelper
         }
         private void CloseApp(Object o)
         {
+            if (InvokeRequired) { BeginInvoke(new Action<Object>(CloseApp), o); return; }
             this.Close();
         }
         public void StopTranlation()
@@ -970,6 +973,7 @@ namespace ExtentionHelper
                 string filepath = strtmp + "\\Chrome\\call.json";
 
                 StreamReader streamReader = null;
+                StreamWriter streamWriter = null;
 
                 try
                 {
@@ -986,7 +990,7 @@ namespace ExtentionHelper
                     {                        
                         callJson.path = (strtmp + "\\DotNetModules\\ExtentionHelper.exe").Replace("\\", "\\\\");
 
-                        StreamWriter streamWriter = new StreamWriter(new FileStream(outputpath, FileMode.Create, FileAccess.Write));
+                        streamWriter = new StreamWriter(new FileStream(outputpath, FileMode.Create, FileAccess.Write));
                         streamWriter.Write("{ \"name\": \"jp.co.dalletia.trans.koryaisp\", \"description\": \"一発翻訳！ 拡張機能\", \"path\": \"" + callJson.path + "\", \"type\": \"stdio\", \"allowed_origins\": " + CHROME_EXTENTION_KORYA_ID + "}");
 
                         streamWriter.Flush();
@@ -999,6 +1003,11 @@ namespace ExtentionHelper
                 catch (Exception ex)
                 {
                     MessageBox.Show("CALL_DOT_JSON ERROR:" + ex.Message, ExtentionForm.lvxAppName);
+                }
+                finally
+                {
+                    if (streamWriter != null) streamWriter.Close();
+                    if (streamReader != null) streamReader.Close();
                 }
             }
         }
@@ -1022,6 +1031,7 @@ namespace ExtentionHelper
                 }
 
                 StreamReader streamReader = null;
+                StreamWriter streamWriter = null;
 
                 try
                 {
@@ -1038,7 +1048,7 @@ namespace ExtentionHelper
                     {                        
                         callJson.path = (strtmp + "\\DotNetModules\\ExtentionHelper.exe").Replace("\\", "\\\\");
 
-                        StreamWriter streamWriter = new StreamWriter(new FileStream(outputpath, FileMode.Create, FileAccess.Write));
+                        streamWriter = new StreamWriter(new FileStream(outputpath, FileMode.Create, FileAccess.Write));
                         streamWriter.Write("{ \"name\": \"jp.co.dalletia.trans.koryaisp\", \"description\": \"一発翻訳！ 拡張機能\", \"path\": \"" + callJson.path + "\", \"type\": \"stdio\", \"allowed_origins\": " + CHROME_EXTENTION_KORYA_ID + "}");
 
                         streamWriter.Flush();
@@ -1049,6 +1059,11 @@ namespace ExtentionHelper
                 catch (Exception ex)
                 {
                     MessageBox.Show("CALL_DOT_JSON ERROR:" + ex.Message, ExtentionForm.lvxAppName);
+                }
+                finally
+                {
+                    if (streamWriter != null) streamWriter.Close();
+                    if (streamReader != null) streamReader.Close();
                 }
             }
         }

@@ -61,7 +61,7 @@ namespace ExtentionHelper.Tests
         {
             string folder = Path.Combine(Root, "install", key);
             Directory.CreateDirectory(Path.Combine(folder, "Chrome"));
-            File.WriteAllText(Path.Combine(folder, "Chrome", "call.json"), "{ \"name\": \"x\", \"path\": \"x.exe\", \"type\": \"stdio\" }");
+            File.WriteAllText(Path.Combine(folder, "Chrome", "call.json"), "{ \"name\": \"x\", \"path\": \"x.exe\", \"type\": \"stdio\", \"allowed_origins\": [ \"chrome-extension://x/\" ] }");
             using (RegistryKey rKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\DalleTia_Corp\" + key + @"\ProductInfo"))
             {
                 rKey.SetValue("ProductName", productName);

@@ -467,7 +467,7 @@ namespace CommonLibrary {
                 // Returns 1 only when the vendor key exists. Otherwise arySubKeyNames is left as
                 // passed in.
                 if(rKey!=null){
-                    arySubKeyNames = (string[])rKey.GetSubKeyNames();
+                    arySubKeyNames = rKey.GetSubKeyNames();
                     rKey.Close();
                     rc = 1;
                 }
@@ -786,7 +786,7 @@ namespace CommonLibrary {
             try{
                 // rc is true when bCancel reads 0 or cannot be read. In either case the
                 // translation flag is set back to true.
-                rc = fVBAHelper.bCancel==0 ? true : false;
+                rc = fVBAHelper.bCancel==0;
             }
             catch{
                 rc = true;
@@ -799,7 +799,7 @@ namespace CommonLibrary {
 
         public bool LaunchTranslationAssistant(string s){
             try{
-                fXlateHelper.LaunchKoryaAppletEx( fProgID_TranslationAssistant, (int)0, s, fEnginePair, fEngineStyle);
+                fXlateHelper.LaunchKoryaAppletEx( fProgID_TranslationAssistant, 0, s, fEnginePair, fEngineStyle);
             }
             catch{
                 return(false);
@@ -809,7 +809,7 @@ namespace CommonLibrary {
 
         public bool LaunchTranslationViewer(string s){
             try{
-                fXlateHelper.LaunchKoryaAppletEx( fProgID_TranslationAssistantLight, (int)0, s, fEnginePair, fEngineStyle);
+                fXlateHelper.LaunchKoryaAppletEx( fProgID_TranslationAssistantLight, 0, s, fEnginePair, fEngineStyle);
             }
             catch{
                 return(false);
@@ -822,7 +822,7 @@ namespace CommonLibrary {
         /// </summary>
         public bool LaunchTranslationViewer2(string s, int both ){
             try{
-                fXlateHelper.LaunchKoryaAppletEx( fProgID_TranslationAssistantLight, (int)both, s, fEnginePair, fEngineStyle);
+                fXlateHelper.LaunchKoryaAppletEx( fProgID_TranslationAssistantLight, both, s, fEnginePair, fEngineStyle);
             }
             catch{
                 return(false);
@@ -832,7 +832,7 @@ namespace CommonLibrary {
 
         public bool LaunchDictionaryViewer(string s){
             try{
-                fXlateHelper.LaunchKoryaAppletEx( fProgID_DictionaryBrowserLight, (int)0, s, fEnginePair, fEngineStyle);
+                fXlateHelper.LaunchKoryaAppletEx( fProgID_DictionaryBrowserLight, 0, s, fEnginePair, fEngineStyle);
             }
             catch{
                 return(false);
@@ -842,7 +842,7 @@ namespace CommonLibrary {
 
         public bool LaunchSearchTranslation(string s){
             try{
-                fXlateHelper.LaunchKoryaAppletEx( fProgID_SearchTranslator, (int)0, s, fEnginePair, fEngineStyle);
+                fXlateHelper.LaunchKoryaAppletEx( fProgID_SearchTranslator, 0, s, fEnginePair, fEngineStyle);
             }
             catch{
                 return(false);
@@ -853,7 +853,7 @@ namespace CommonLibrary {
         public bool LaunchEDXBrowser(string s){
             try{
                 // This applet takes no style argument.
-                fXlateHelper.LaunchKoryaApplet( fProgID_EDXBrowser, (int)0, s, fEnginePair);
+                fXlateHelper.LaunchKoryaApplet( fProgID_EDXBrowser, 0, s, fEnginePair);
             }
             catch{
                 return(false);
@@ -878,7 +878,7 @@ namespace CommonLibrary {
             try{
                 // The text argument is not passed on. Only the current pair and style reach the
                 // style manager.
-                fXlateHelper.ShowTranslationStyleManager((int)0, (int)0, fEnginePair, fEngineStyle);
+                fXlateHelper.ShowTranslationStyleManager(0, 0, fEnginePair, fEngineStyle);
             }
             catch{
                 return(false);
@@ -984,7 +984,7 @@ namespace CommonLibrary {
             if(callbrowser==0){
                 LVDictionaryViewerLib.CLVDictionaryViewer oDicView = new LVDictionaryViewerLib.CLVDictionaryViewer();
                 oDicView.Show();
-                oDicView.Command((int)0, s);
+                oDicView.Command(0, s);
             }
             else{
                 fLookupHelper.DoDictionaryLookup(1, s, fEnginePair, fEngineStyle);
@@ -1002,7 +1002,7 @@ namespace CommonLibrary {
                 if(fTranslatorAssistant==null) {
                     fTranslatorAssistant = new TranslatorAssistantLib.TranslationAssistantApplication();
                 }
-                fXlateHelper.LaunchKoryaAppletEx( TranslationAssistantProgID, (int)0, src, CurrentEnginePair, CurrentEngineStyle);
+                fXlateHelper.LaunchKoryaAppletEx( TranslationAssistantProgID, 0, src, CurrentEnginePair, CurrentEngineStyle);
             }
             catch{
                 return(false);

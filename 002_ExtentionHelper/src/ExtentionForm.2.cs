@@ -361,14 +361,12 @@ namespace ExtentionHelper
 
         public bool LaunchStyleManager()
         {
-            bool res = fCommonLib.LaunchStyleManager("");
-            return res;
+            return fCommonLib.LaunchStyleManager("");
         }
 
         public bool LaunchFontPrefsEditor()
         {
-            bool res = fCommonLib.LaunchFontPrefsEditor();
-            return res;
+            return fCommonLib.LaunchFontPrefsEditor();
         }
 
         #endregion -- PUBLIC METHODS --
@@ -446,9 +444,9 @@ namespace ExtentionHelper
 
         /// <summary>
         /// Each pass reads one native-messaging request: a 4-byte length followed by that many
-        /// bytes of JSON. The loop goes on only while a request has set resulttype to 3, which only
-        /// a list-translation request does. Any other request ends the thread after its single
-        /// reply.
+        /// bytes of JSON. The loop goes on only while a request has set resulttype to
+        /// EXTENTION_TRANSLATE_TRANSLIST, which only a list-translation request does. Any other
+        /// request ends the thread after its single reply.
         /// </summary>
         void TranslatorThreadProc()
         {
@@ -459,7 +457,7 @@ namespace ExtentionHelper
                 try
                 {
                     Stream stdin = Console.OpenStandardInput();
-                    int length = '\0';
+                    int length = 0;
                     byte[] bytes = new byte[4];
                     // The length prefix is decoded with BitConverter, so it is read in machine
                     // byte order. On little-endian Windows, the bytes 1A 00 00 00 give a length of
@@ -478,7 +476,7 @@ namespace ExtentionHelper
 
                     if (SHOW_MESSAGE) AddTexttoTextbox("native host: " + indata + " OpenStandardStreamIn2\r\n");
 
-                    if ((resulttype == 3) && (string.IsNullOrEmpty(indata))) continue;
+                    if ((resulttype == EXTENTION_TRANSLATE_TRANSLIST) && (string.IsNullOrEmpty(indata))) continue;
                     // An empty payload, including end of input, ends the reader thread.
                     if (string.IsNullOrEmpty(indata)) break;
 
@@ -487,7 +485,6 @@ namespace ExtentionHelper
                     LVJson lvjson_in = null;
                     if (CreateJSONObj(indata, out lvjson_in))
                     {
-                        int cnt = 1;
                         string outdata = "";
                         string str = " ";
                         switch (lvjson_in.type)
@@ -522,7 +519,7 @@ namespace ExtentionHelper
                                             int val = 0;
                                             if (int.TryParse(keyvals[0], out val))
                                             {
-                                                if (int.Parse(keyvals[0]) >= 18)
+                                                if (val >= 18)
                                                 {
                                                     string productKName = "";
                                                     fCommonLib.InstalledInfo(ss, "ProductName", ref productKName);
@@ -557,7 +554,6 @@ namespace ExtentionHelper
                                             outdata += "{" + string.Format(" \"type\": {0}, \"msg\": \"{1}\", \"name\": \"{2}\", \"path\": \"{3}\" ",
                                                 EXTENTION_TRANSLATE_ENGINEPAIR, ExtentionConfig.TRANSRATE_ENGINE_PAIRS[j, 0],
                                                 GlobalObject.encodeURIComponent(ExtentionConfig.TRANSRATE_ENGINE_PAIRS[j, 1]), ExtentionConfig.TRANSRATE_ENGINE_PAIRS[j, 2]) + "}";
-                                            cnt++;
                                         }
                                     }
                                 }
@@ -575,11 +571,9 @@ namespace ExtentionHelper
                                 outdata = "[ { \"type\": " + EXTENTION_TRANSLATE_SELECT_STYLE.ToString() + ", \"msg\":" + GetSelectedEngineStyle().ToString() + " }";
                                 for (int i = 0; i < fCommonLib.EngineStyleCount; i++)
                                 {
-                                    str = fCommonLib.GetEngineStyleName(i);
                                     outdata += ", ";
                                     outdata += "{" + string.Format(" \"type\": {0}, \"msg\": \"{1}\" ",
                                         EXTENTION_TRANSLATE_STYLE, GlobalObject.encodeURIComponent(fCommonLib.GetEngineStyleName(i))) + "}";
-                                    cnt++;
                                 }
                                 outdata += " ]";
 
@@ -588,10 +582,10 @@ namespace ExtentionHelper
 
                             // Escaped quotes are unescaped before translation and escaped again in
                             // the result. The whole result is then URI-encoded, so each quote
-                            // reaches the extension as %5C%22. resulttype 2 ends the loop after
-                            // this reply.
+                            // reaches the extension as %5C%22. Setting resulttype to this type ends
+                            // the loop after this reply.
                             case EXTENTION_TRANSLATE_TRANS:
-                                resulttype = 2;
+                                resulttype = EXTENTION_TRANSLATE_TRANS;
                                 lvjson_in.msg = lvjson_in.msg.Replace("\\\"", "\"");
                                 string transt = fCommonLib.SyncTranslate(lvjson_in.msg);
                                 transt = transt.Replace("\"", "\\\"");
@@ -609,15 +603,14 @@ namespace ExtentionHelper
                             case EXTENTION_TRANSLATE_TRANSLIST:
                                 if (m_TranslationForm == null)
                                 {
-                                    ShowDialogDelegate wpar = new ShowDialogDelegate(this.ShowDialog);
-                                    this.Invoke(wpar, new object[] { 0 });
+                                    ShowDialogDelegate showdlg = new ShowDialogDelegate(this.ShowDialog);
+                                    this.Invoke(showdlg, new object[] { 0 });
                                 }
 
-                                resulttype = 3;
+                                resulttype = EXTENTION_TRANSLATE_TRANSLIST;
 
-                                string msgt = "";
                                 //Unihex文字列をunicode文字列に変換
-                                msgt = Regex.Replace(lvjson_in.msg, @"\\u(?<code>[0-9a-fA-F]{4})", new MatchEvaluator(ReplacetoStr));
+                                string msgt = Regex.Replace(lvjson_in.msg, @"\\u(?<code>[0-9a-fA-F]{4})", new MatchEvaluator(ReplacetoStr));
 
                                 if (SHOW_MESSAGE)
                                 {
@@ -631,9 +624,8 @@ namespace ExtentionHelper
                                     System.Windows.Forms.MessageBox.Show("STOP", "STOP");
                                 }
 
-                                outdata = ReplacetoUnihex(msgt);
                                 //unicode文字列をUnihex文字列に変換
-                                lvjson_in.msg = outdata;
+                                lvjson_in.msg = ReplacetoUnihex(msgt);
                                 outdata = "{" + string.Format(" \"type\": {0}, \"msg\": \"{1}\", \"key\": \"{2}\" ",
                                     lvjson_in.type, lvjson_in.msg, EscapeJsonString(lvjson_in.key)) + "}";
 
@@ -654,11 +646,9 @@ namespace ExtentionHelper
                                     outdata = "[ { \"type\": " + EXTENTION_TRANSLATE_SELECT_STYLE.ToString() + ", \"msg\":" + GetSelectedEngineStyle().ToString() + " }";
                                     for (int i = 0; i < fCommonLib.EngineStyleCount; i++)
                                     {
-                                        str = fCommonLib.GetEngineStyleName(i);
                                         outdata += ", ";
                                         outdata += "{" + string.Format(" \"type\": {0}, \"msg\": \"{1}\" ",
                                             EXTENTION_TRANSLATE_STYLE, GlobalObject.encodeURIComponent(fCommonLib.GetEngineStyleName(i))) + "}";
-                                        cnt++;
                                     }
                                     outdata += " ]";
                                     if (SHOW_MESSAGE) AddTexttoTextbox(string.Format("EXTENTION_TRANSLATE_STYLE _out: {0}\r\n", outdata));
@@ -766,9 +756,9 @@ namespace ExtentionHelper
                     }
                 }
                 // resulttype is reset to 0 at the top of every pass. A list-translation request
-                // keeps the loop going even if it throws after setting 3. Every other request, or
-                // a parse failure, ends the thread here.
-                if (resulttype != 3) break;
+                // keeps the loop going even if it throws after setting resulttype. Every other
+                // request, or a parse failure, ends the thread here.
+                if (resulttype != EXTENTION_TRANSLATE_TRANSLIST) break;
             }//while
         }
 
@@ -903,7 +893,7 @@ namespace ExtentionHelper
                             sw = new StreamWriter(new FileStream(fullPath, FileMode.Create, FileAccess.Write));
                             sw.Write("{ \"name\": \"jp.co.dalletia.trans.valroza\", \"description\": " +
                                                        "\"コリャ英和！翻訳 拡張機能\", \"path\": \"" + calljson.path + "\", \"type\": \"stdio\", " +
-                                                       "\"allowed_origins\": [ \"chrome-extension://EXTENSION_ID_PLACEHOLDER/\" ]" +
+                                                       "\"allowed_origins\": " + CHROME_EXTENTION_VALROZA_ID +
                                                        "}");
                             sw.Flush();
                             sw.Close();
@@ -957,7 +947,7 @@ namespace ExtentionHelper
                         sw = new StreamWriter(new FileStream(fullPath, FileMode.Create, FileAccess.Write));
                         sw.Write("{ \"name\": \"jp.co.dalletia.trans.valroza\", \"description\": " +
                                                    "\"コリャ英和！翻訳 拡張機能\", \"path\": \"" + calljson.path + "\", \"type\": \"stdio\", " +
-                                                   "\"allowed_origins\": [ \"chrome-extension://EXTENSION_ID_PLACEHOLDER/\" ]" +
+                                                   "\"allowed_origins\": " + CHROME_EXTENTION_VALROZA_ID +
                                                    "}");
                         sw.Flush();
                         sw.Close();

@@ -351,26 +351,26 @@ namespace ExtentionHelper
 
         public bool LaunchTranslationViewer()
         {
-            string era = GetSelectedText();
-            return fCommonLib.LaunchTranslationViewer(era);
+            string strsel = GetSelectedText();
+            return fCommonLib.LaunchTranslationViewer(strsel);
         }
 
         public bool LaunchDictionaryViewer()
         {
-            string era = GetSelectedText();
-            return fCommonLib.LaunchDictionaryViewer(era);
+            string strsel = GetSelectedText();
+            return fCommonLib.LaunchDictionaryViewer(strsel);
         }
 
         public bool LaunchSearchTranslation()
         {
-            string era = GetSelectedText();
-            return fCommonLib.LaunchSearchTranslation(era);
+            string strsel = GetSelectedText();
+            return fCommonLib.LaunchSearchTranslation(strsel);
         }
 
         public bool LaunchAddinSpeech()
         {
-            string era = GetSelectedTextforSpeech();
-            return fCommonLib.LaunchAddinSpeech(era);
+            string strsel = GetSelectedTextforSpeech();
+            return fCommonLib.LaunchAddinSpeech(strsel);
         }
 
         public bool LaunchStyleManager()
@@ -394,14 +394,14 @@ namespace ExtentionHelper
 
         string GetSelectedText()
         {
-            string era = "";
+            string text = "";
 
             if (IsDocumentOpen() ==  false)
             {
                 return "";
             }
 
-            return era;
+            return text;
         }
 
         string GetSelectedTextforSpeech()
@@ -549,7 +549,7 @@ namespace ExtentionHelper
                                 this.GetProductNameUseChromeEx(nameTemp, ref num_editon, ref set_names);
 
                                 string[] keyNames = null;
-                                string email = "";
+                                string otherProductName = "";
                                 int num_editon_t = TYPE_NON;
                                 if (fCommonLib.GetSubKeyNames(ref keyNames) > 0)
                                 {
@@ -559,13 +559,13 @@ namespace ExtentionHelper
                                         {
                                             if (keyName.IndexOf("P") > -1 || keyName.IndexOf("J") > -1)
                                             {
-                                                email = "";
-                                                fCommonLib.InstalledInfo(keyName, "ProductName", ref email);
+                                                otherProductName = "";
+                                                fCommonLib.InstalledInfo(keyName, "ProductName", ref otherProductName);
 
                                                 if (this.ShowOtherProduct(num_editon, keyName) == true)
                                                 {
                                                     nameTemp = "";
-                                                    this.GetProductNameUseChromeEx(email, ref num_editon_t, ref nameTemp);
+                                                    this.GetProductNameUseChromeEx(otherProductName, ref num_editon_t, ref nameTemp);
                                                     if (string.Empty != nameTemp)
                                                     {
                                                         set_names += string.Format("$LV${0}", nameTemp);
@@ -628,10 +628,8 @@ namespace ExtentionHelper
                             case EXTENTION_TRANSLATE_TRANS:
                             {
                                 typeflg = EXTENTION_TRANSLATE_TRANS;
-                                string transt = "";
-
                                 lvjson.msg = lvjson.msg.Replace("\\\"", "\"");
-                                transt = fCommonLib.SyncTranslate(lvjson.msg);
+                                string transt = fCommonLib.SyncTranslate(lvjson.msg);
                                 transt = transt.Replace("\"", "\\\"");
 
                                 if (ExtentionForm.SHOW_MESSAGE == true)
@@ -652,9 +650,7 @@ namespace ExtentionHelper
 
                                 typeflg = EXTENTION_TRANSLATE_TRANSLIST;
 
-                                string strvar = "";
-
-                                strvar = System.Text.RegularExpressions.Regex.Replace(lvjson.msg, @"\\u(?<code>[0-9a-fA-F]{4})", new MatchEvaluator(ReplacetoStr));
+                                string strvar = System.Text.RegularExpressions.Regex.Replace(lvjson.msg, @"\\u(?<code>[0-9a-fA-F]{4})", new MatchEvaluator(ReplacetoStr));
 
                                 if (ExtentionForm.SHOW_MESSAGE == true)
                                 {
@@ -747,9 +743,7 @@ namespace ExtentionHelper
                                         break;
                                     case "selecttranslationassistant":
                                         {
-                                            string strsend = "";
-                                            
-                                            strsend = System.Text.RegularExpressions.Regex.Replace(lvjson.msg, @"\\u(?<code>[0-9a-fA-F]{4})", new MatchEvaluator(ReplacetoStr)).Replace("\\", "");
+                                            string strsend = System.Text.RegularExpressions.Regex.Replace(lvjson.msg, @"\\u(?<code>[0-9a-fA-F]{4})", new MatchEvaluator(ReplacetoStr)).Replace("\\", "");
                                             fCommonLib.SendToTA(strsend);
 
                                             outjson = "{" + string.Format(" \"type\": {0}, \"msg\": \"OK\", \"key\": \"\" ", lvjson.type) + "}";
@@ -757,16 +751,14 @@ namespace ExtentionHelper
                                         break;
                                     case "selectsearchdictionary":
                                         {
-                                            string strsend = "";
-                                            strsend = System.Text.RegularExpressions.Regex.Replace(lvjson.msg, @"\\u(?<code>[0-9a-fA-F]{4})", new MatchEvaluator(ReplacetoStr)).Replace("\\", "");
+                                            string strsend = System.Text.RegularExpressions.Regex.Replace(lvjson.msg, @"\\u(?<code>[0-9a-fA-F]{4})", new MatchEvaluator(ReplacetoStr)).Replace("\\", "");
                                             fCommonLib.LaunchDictionaryViewer(strsend);
                                             outjson = "{" + string.Format(" \"type\": {0}, \"msg\": \"OK\", \"key\": \"\" ", lvjson.type) + "}";
                                         }                                      
                                         break;
                                     case "selectspeech":
                                         {
-                                            string strsend = "";
-                                            strsend = System.Text.RegularExpressions.Regex.Replace(lvjson.msg, @"\\u(?<code>[0-9a-fA-F]{4})", new MatchEvaluator(ReplacetoStr)).Replace("\\", "");
+                                            string strsend = System.Text.RegularExpressions.Regex.Replace(lvjson.msg, @"\\u(?<code>[0-9a-fA-F]{4})", new MatchEvaluator(ReplacetoStr)).Replace("\\", "");
                                             fCommonLib.LaunchAddinSpeech(strsend);
 
                                             outjson = "{" + string.Format(" \"type\": {0}, \"msg\": \"OK\", \"key\": \"\" ", lvjson.type) + "}";
@@ -774,8 +766,7 @@ namespace ExtentionHelper
                                         break;
                                     case "changekoryaera":
                                         {
-                                            string strsend = "";
-                                            strsend = System.Text.RegularExpressions.Regex.Replace(lvjson.msg, @"\\u(?<code>[0-9a-fA-F]{4})", new MatchEvaluator(ReplacetoStr));
+                                            string strsend = System.Text.RegularExpressions.Regex.Replace(lvjson.msg, @"\\u(?<code>[0-9a-fA-F]{4})", new MatchEvaluator(ReplacetoStr));
                                             SetCallDotJSON(strsend);
                                             outjson = "{" + string.Format(" \"type\": {0}, \"msg\": \"OK\", \"key\": \"\" ", lvjson.type ) + "}";
                                         }
@@ -921,19 +912,18 @@ namespace ExtentionHelper
         {
             System.Text.UnicodeEncoding ue = new System.Text.UnicodeEncoding();
             byte[] bytes = ue.GetBytes(str);
-            string input = "";
+            string output = "";
             for (int i = 0; i < bytes.Length; i += 2)
             {
-                input += string.Format(@"\u{0:X2}{1:X2}", bytes[i + 1], bytes[i]);
+                output += string.Format(@"\u{0:X2}{1:X2}", bytes[i + 1], bytes[i]);
             }
 
-            return input;
+            return output;
         }
         private string ReplacetoStr(System.Text.RegularExpressions.Match m)
         {
             int code = System.Convert.ToInt32(m.Groups["code"].Value, 16);
-            char c = (char)code;
-            return c.ToString();
+            return ((char)code).ToString();
         }
         private void AddTexttoTextbox(string s)
         {
@@ -956,21 +946,19 @@ namespace ExtentionHelper
                 fTranslationThread.Abort();
                 fTranslationThread = null;
 
-                string outjson = "";
-                outjson = "{" + string.Format(" \"type\": {0}, \"msg\": \"$LVSTOPLV$\", \"key\": \"\" ", EXTENTION_TRANSLATE_TRANSLIST) + "}";
-                StdOuttoChrome(outjson);
+                StdOuttoChrome("{" + string.Format(" \"type\": {0}, \"msg\": \"$LVSTOPLV$\", \"key\": \"\" ", EXTENTION_TRANSLATE_TRANSLIST) + "}");
             }
         }
         private void CallDotJSON()
         {
-            string strtmp = "";
-            fCommonLib.GetProductName("InstallFolder", ref strtmp);
+            string installFolder = "";
+            fCommonLib.GetProductName("InstallFolder", ref installFolder);
 
-            if (string.IsNullOrEmpty(strtmp) == false)
+            if (string.IsNullOrEmpty(installFolder) == false)
             {
                 string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\DalleTia_Corp\\KoryaISP_Chrome";
                 string outputpath = path + "\\call.json";
-                string filepath = strtmp + "\\Chrome\\call.json";
+                string filepath = installFolder + "\\Chrome\\call.json";
 
                 StreamReader streamReader = null;
                 StreamWriter streamWriter = null;
@@ -988,7 +976,7 @@ namespace ExtentionHelper
 
                     if (CreateCALLJSONObj(streamReader.ReadToEnd(), ref callJson) == true)
                     {                        
-                        callJson.path = (strtmp + "\\DotNetModules\\ExtentionHelper.exe").Replace("\\", "\\\\");
+                        callJson.path = (installFolder + "\\DotNetModules\\ExtentionHelper.exe").Replace("\\", "\\\\");
 
                         streamWriter = new StreamWriter(new FileStream(outputpath, FileMode.Create, FileAccess.Write));
                         streamWriter.Write("{ \"name\": \"jp.co.dalletia.trans.koryaisp\", \"description\": \"一発翻訳！ 拡張機能\", \"path\": \"" + callJson.path + "\", \"type\": \"stdio\", \"allowed_origins\": " + CHROME_EXTENTION_KORYA_ID + "}");
@@ -1013,17 +1001,17 @@ namespace ExtentionHelper
         }
         private void SetCallDotJSON(string era)
         {
-            string KORYA_PRODUCT_ID = GetProductIDUseChromeEx(era);
+            string productId = GetProductIDUseChromeEx(era);
 
-            string strtmp = "";
-            fCommonLib.InstalledInfo(KORYA_PRODUCT_ID, "InstallFolder", ref strtmp);
+            string installFolder = "";
+            fCommonLib.InstalledInfo(productId, "InstallFolder", ref installFolder);
 
-            if (string.IsNullOrEmpty(strtmp) == false)
+            if (string.IsNullOrEmpty(installFolder) == false)
             {
                 string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\DalleTia_Corp\\KoryaISP_Chrome";
                 string outputpath = path + "\\call.json";
  
-                string filepath = strtmp + "\\Chrome\\call.json";
+                string filepath = installFolder + "\\Chrome\\call.json";
 
                 if (File.Exists(filepath) == false)
                 {
@@ -1046,7 +1034,7 @@ namespace ExtentionHelper
 
                     if (CreateCALLJSONObj(streamReader.ReadToEnd(), ref callJson) == true)
                     {                        
-                        callJson.path = (strtmp + "\\DotNetModules\\ExtentionHelper.exe").Replace("\\", "\\\\");
+                        callJson.path = (installFolder + "\\DotNetModules\\ExtentionHelper.exe").Replace("\\", "\\\\");
 
                         streamWriter = new StreamWriter(new FileStream(outputpath, FileMode.Create, FileAccess.Write));
                         streamWriter.Write("{ \"name\": \"jp.co.dalletia.trans.koryaisp\", \"description\": \"一発翻訳！ 拡張機能\", \"path\": \"" + callJson.path + "\", \"type\": \"stdio\", \"allowed_origins\": " + CHROME_EXTENTION_KORYA_ID + "}");
